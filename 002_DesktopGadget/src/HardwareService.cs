@@ -51,7 +51,7 @@ internal sealed class HardwareService : ServiceBase
         // Disposing the listener ends a pending wait even if the cancellation token is not
         // observed by the pipe.
         lock (gate) listener?.Dispose();
-        if (!loop.Wait(TimeSpan.FromSeconds(15))) throw new TimeoutException("Collector did not stop");
+        if (!loop.Wait(TimeSpan.FromSeconds(15))) throw new System.TimeoutException("Collector did not stop");
     }
 
     async Task ListenAsync(SecurityIdentifier user, CancellationToken token)

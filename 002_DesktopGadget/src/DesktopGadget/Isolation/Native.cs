@@ -11,6 +11,14 @@ namespace DesktopGadget.Isolation;
 /// </summary>
 internal static class Native
 {
+    internal const uint LimitActiveProcess = 0x0008, LimitKillOnJobClose = 0x2000;
+
+    /// <summary>JOBOBJECTINFOCLASS values passed to SetJob and QueryJob.</summary>
+    internal static class JobInfo
+    {
+        internal const int ExtendedLimitInformation = 9;
+    }
+
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     internal static extern nint OpenJobObjectW(uint access, bool inherit, string name);
     [DllImport("userenv.dll", CharSet = CharSet.Unicode)]
