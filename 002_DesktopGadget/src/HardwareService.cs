@@ -51,7 +51,7 @@ internal sealed class HardwareService : ServiceBase
         // Disposing the listener ends a pending wait even if the cancellation token is not
         // observed by the pipe.
         lock (gate) listener?.Dispose();
-        if (!loop.Wait(TimeSpan.FromSeconds(15))) throw new System.TimeoutException("Collector did not stop");
+        if (!Task.WhenAny(loop).Wait(TimeSpan.FromSeconds(15))) throw new System.TimeoutException("Collector did not stop");
     }
 
     async Task ListenAsync(SecurityIdentifier user, CancellationToken token)
@@ -79,11 +79,11 @@ internal sealed class HardwareService : ServiceBase
             {
                 // One instance with max instances 1 means a second client cannot connect until
                 // this session ends and the loop creates a new instance.
-                client = NamedPipeServerStreamAcl.Create("DesktopGadget.Hardware",
+                client = NamedPipeServerStreamAcl.Create(HardwareServiceProtocol.PipeName,
                     PipeDirection.InOut,
                     1,
                     PipeTransmissionMode.Byte,
-                    PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous,
+                    PipeOptions.Asynchronous,
                     64 * 1024,
                     64 * 1024,
                     access);
@@ -103,9 +103,10 @@ internal sealed class HardwareService : ServiceBase
                 await ServeAsync(client, Guid.NewGuid(), token);
             }
             catch (Exception error) when (!token.IsCancellationRequested &&
-                (error is IOException or UnauthorizedAccessException or InvalidDataException))
+                (error is IOException or UnauthorizedAccessException or InvalidDataException or OperationCanceledException))
             {
             }
+            finally { client.Dispose(); }
         }
     }
 
