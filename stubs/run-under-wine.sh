@@ -12,7 +12,7 @@ work=$(mkdir -p "${WINE_WORK:-$root/obj/wine}" && cd "${WINE_WORK:-$root/obj/win
 export WINEPREFIX=$work/prefix WINEDEBUG=-all
 
 for project in 002_DesktopGadget/DesktopGadget.HardwareProbe.csproj examples/HardwareClient/HardwareClient.csproj; do
-  dotnet publish "$root/$project" -c Release -r win-x64 --self-contained true -nologo -v q -clp:ErrorsOnly \
+  dotnet publish "$root/$project" -c Debug -r win-x64 --self-contained true -nologo -v q -clp:ErrorsOnly \
     -o "$work/$(basename "$project" .csproj)" >&2
 done
 service=$work/DesktopGadget.HardwareProbe

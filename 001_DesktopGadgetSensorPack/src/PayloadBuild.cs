@@ -1,5 +1,5 @@
 namespace DesktopGadget.SensorPack {
 internal static class PayloadBuild {
-  internal const string ArchiveSha256 = "93620A64027206F2C87A22098C00F00E0AABA01449C25D4791DF00713F555C22";
+  internal const string ArchiveSha256 = "FEE1C7832D1FC181B2748CF056AF0FCF11AEC7E6539825E4E040104E107D2DD4";
 }
 }
