@@ -19,8 +19,8 @@ service=$work/DesktopGadget.HardwareProbe
 rm -f "$service/hardware.json"
 if [ -n "${HARDWARE_FILE:-}" ]; then cp "$HARDWARE_FILE" "$service/hardware.json"; fi
 
-rm -rf "$WINEPREFIX" && mkdir -p "$WINEPREFIX"
 wineserver -k </dev/null >/dev/null 2>&1 || true
+rm -rf "$WINEPREFIX" && mkdir -p "$WINEPREFIX"
 # The new prefix is booted to the end first: until then its service manager holds its database.
 wineboot -i </dev/null >/dev/null 2>&1
 wineserver -w
