@@ -1,5 +1,5 @@
 namespace DesktopGadget.SensorPack {
 internal static class PayloadBuild {
-  internal const string ArchiveSha256 = "D2EA2E1CC9B6AFF6CC9C5426D3E5E0BF14BA695C9AF1C9E484C0448FAE9C778F";
+  internal const string ArchiveSha256 = "3429B36B34ABBE703E41102797001B346B507E6B1C11FBAA8C10E853C1CDEC2B";
 }
 }
