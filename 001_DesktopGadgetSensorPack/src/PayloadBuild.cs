@@ -1,5 +1,5 @@
 namespace DesktopGadget.SensorPack {
 internal static class PayloadBuild {
-  internal const string ArchiveSha256 = "3429B36B34ABBE703E41102797001B346B507E6B1C11FBAA8C10E853C1CDEC2B";
+  internal const string ArchiveSha256 = "40CDE5F0D406FB38638ADC6C3A19E9ECAB509007BE13E83F3B5B96619DD7D90F";
 }
 }

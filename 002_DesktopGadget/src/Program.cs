@@ -35,8 +35,9 @@ static async Task<int> Run(string[] args)
             connection.SafePipeHandle.DangerousGetHandle(), out uint serverPid) || serverPid != parentPid)
         return 3;
     var jobName = "Local\\DesktopGadget.Hardware." + channel.ToString("N");
-    // The access mask is passed as the raw value 0x0001.
-    var job = ProbeNative.OpenJobObjectW(0x0001u, false, jobName);
+    // The access mask is passed as the raw value 0x0005: assign a process, and query, which the
+    // membership check below needs.
+    var job = ProbeNative.OpenJobObjectW(0x0005u, false, jobName);
     if (job == 0) return 3;
     try
     {
