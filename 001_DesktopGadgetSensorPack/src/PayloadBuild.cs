@@ -1,5 +1,5 @@
 namespace DesktopGadget.SensorPack {
 internal static class PayloadBuild {
-  internal const string ArchiveSha256 = "40CDE5F0D406FB38638ADC6C3A19E9ECAB509007BE13E83F3B5B96619DD7D90F";
+  internal const string ArchiveSha256 = "2CE7149826455EA6CAE2AEF043D8BAD65F2748EE7619392B47BEFE58C077FF38";
 }
 }

@@ -29,15 +29,14 @@ internal sealed class HardwareService : ServiceBase
 
     public HardwareService()
     {
-        ServiceName = "DesktopGadgetHardware";
+        ServiceName = HardwareServiceProtocol.ServiceName;
         CanStop = true;
         AutoLog = false;
     }
 
     protected override void OnStart(string[] args)
     {
-        using var key = Registry.LocalMachine.OpenSubKey(
-            "SOFTWARE\\DesktopGadget\\HardwareService");
+        using var key = Registry.LocalMachine.OpenSubKey(HardwareServiceProtocol.RegistryPath);
         var user = new SecurityIdentifier(
             key?.GetValue("AllowedUserSid") as string
                 ?? throw new InvalidDataException("Missing authorized user"));
@@ -113,7 +112,7 @@ internal sealed class HardwareService : ServiceBase
     static async Task ServeAsync(NamedPipeServerStream client, Guid session, CancellationToken token)
     {
         var channel = Guid.NewGuid();
-        var job = Native.CreateJobObjectW(0, "Local\\" + "DesktopGadget.Hardware." + channel.ToString("N"));
+        var job = Native.CreateJobObjectW(0, "Local\\DesktopGadget.Hardware." + channel.ToString("N"));
         Native.Check(job != 0);
         Process? worker = null;
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(token);
@@ -169,8 +168,8 @@ internal sealed class HardwareService : ServiceBase
             await input.WaitForConnectionAsync(connect.Token);
             // Verifies the connected pipe client is the process just started, not another process
             // that opened the same pipe name.
-            if (!GetNamedPipeClientProcessId(input.SafePipeHandle.DangerousGetHandle(), out var client_) ||
-                client_ != (uint)worker.Id)
+            if (!GetNamedPipeClientProcessId(input.SafePipeHandle.DangerousGetHandle(), out var collectorPid) ||
+                collectorPid != worker.Id)
                 throw new IOException("Collector identity rejected");
             // The collector must echo the channel id it was given within the 10 second connect
             // window.
@@ -184,7 +183,7 @@ internal sealed class HardwareService : ServiceBase
 
             // One byte over 128 KiB, so a full 128 KiB line plus its newline fits; a buffer filled
             // without a newline is rejected.
-            var buffer = new byte[131073];
+            var buffer = new byte[HardwareSnapshot.MaximumBytes + 1];
             var length = 0;
             var sequence = 0L;
             while (!stop.IsCancellationRequested)
@@ -196,11 +195,11 @@ internal sealed class HardwareService : ServiceBase
                 var count = await input.ReadAsync(buffer.AsMemory(length), read.Token);
                 if (count == 0) throw new EndOfStreamException();
                 var total = length + count;
-                var start_ = 0;
+                var lineStart = 0;
                 for (var i = length; i < total; i++)
                 {
                     if (buffer[i] != '\n') continue;
-                    var snapshot = HardwareSnapshot.Parse(buffer.AsSpan(start_, i - start_),
+                    var snapshot = HardwareSnapshot.Parse(buffer.AsSpan(lineStart, i - lineStart),
                         session, sequence, DateTimeOffset.UtcNow);
                     sequence = snapshot.Sequence;
                     // Reported CPU is collector time plus this service's time since the session
@@ -208,16 +207,16 @@ internal sealed class HardwareService : ServiceBase
                     finalCpuTicks = (worker.TotalProcessorTime + owner.TotalProcessorTime - startingCpu).Ticks;
                     snapshot = snapshot with { CollectorCpuTicks = finalCpuTicks };
                     var text = JsonSerializer.Serialize(snapshot);
-                    if (Encoding.UTF8.GetByteCount(text) > 128 * 1024)
+                    if (Encoding.UTF8.GetByteCount(text) > HardwareSnapshot.MaximumBytes)
                         throw new InvalidDataException("Collector frame limit");
                     await HardwareServiceProtocol.WriteLineAsync(client, text, read.Token);
-                    start_ = i + 1;
+                    lineStart = i + 1;
                 }
                 // Unconsumed bytes of a partial line are moved to the front so the next read
                 // appends to them.
-                length = total - start_;
+                length = total - lineStart;
                 if (length == buffer.Length) throw new InvalidDataException("Collector frame limit");
-                if (start_ > 0) Buffer.BlockCopy(buffer, start_, buffer, 0, length);
+                if (lineStart > 0) Buffer.BlockCopy(buffer, lineStart, buffer, 0, length);
             }
         }
         finally
