@@ -184,11 +184,10 @@ static async Task<int> Run(string[] args)
                         int driveNumber = device.Storage.DriveNumber;
                         if (hasSerial)
                         {
-                            (int? Health, string Name)? smartState = StorageDescriptorRead.ReadSmartState(driveNumber, key);
-                            if (smartState is { } parsedState)
+                            if (StorageDescriptorRead.ReadSmartState(driveNumber, key) is { } smartState)
                             {
-                                string stateId = "disk/" + parsedState.Name + "/smart-state";
-                                HardwareReading? info = parsedState.Health is { } h
+                                string stateId = "disk/" + smartState.physicalIdentity + "/smart-state";
+                                HardwareReading? info = smartState.health is { } h
                                     ? Reading(stateId, device.Name, "SMART status", "", h, "", "DesktopGadget SMART health v1", 90)
                                     : null;
                                 // If two disks map to the same state id, the entry is set to null.
@@ -227,17 +226,17 @@ static async Task<int> Run(string[] args)
             }
             values.AddRange(smartStates.Values.OfType<HardwareReading>());
             values.AddRange(storage);
-            if (values.Count > 256)
+            if (values.Count > HardwareSnapshot.MaximumReadings)
             {
                 // The extra one accounts for the slot that the limit notice itself takes. For
                 // example, 300 values keep 255 and report 45 omitted, and the total is exactly
                 // 256.
-                int omitted = values.Count - 256 + 1;
-                values = values.Take(255).ToList();
+                int omitted = values.Count - HardwareSnapshot.MaximumReadings + 1;
+                values = values.Take(HardwareSnapshot.MaximumReadings - 1).ToList();
                 values.Add(Unavailable("collector/limit", "ハードウェアモニタ", "表示項目数の上限", omitted + "項目を省略しました", 4));
             }
             var snapshot = new HardwareSnapshot(
-                1, session, ++sequence, values.Take(256).ToArray(), null);
+                1, session, ++sequence, values.Take(HardwareSnapshot.MaximumReadings).ToArray(), null);
             await output.WriteLineAsync(JsonSerializer.Serialize(snapshot));
             TimeSpan elapsed = Stopwatch.GetElapsedTime(begin);
             // The loop aims for a 1-second period. If collection overruns the period, the next

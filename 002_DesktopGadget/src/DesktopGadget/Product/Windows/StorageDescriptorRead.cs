@@ -33,7 +33,7 @@ public static class StorageDescriptorRead
         // Several hash forms of one drive are joined with ';' so a caller can match any of them.
         return identity is null ? null : string.Join(';', identity.Value.identities);
     }
-    internal static (int? devicePowerState, string? physicalIdentity)? ReadSmartState(int index, string expectedSensorId)
+    internal static (int? health, string? physicalIdentity)? ReadSmartState(int index, string expectedSensorId)
     {
         // The expected id must be exactly 24 hex digits, the length of the truncated hash that Add
         // produces.
@@ -48,10 +48,9 @@ public static class StorageDescriptorRead
         if (rawBus is AtaBus or SataBus)
         {
             var failure = new byte[PredictFailureBytes];
-            int failureBytes;
             // ATA and SATA drives use the failure-prediction ioctl; every other accepted bus falls
             // through to the NVMe health log.
-            return (DeviceIoControl(handle, StoragePredictFailure, [], 0, failure, failure.Length, out failureBytes, 0)
+            return (DeviceIoControl(handle, StoragePredictFailure, [], 0, failure, failure.Length, out int failureBytes, 0)
                 ? ParsePredictFailure(failure, failureBytes) : null, physicalIdentity);
         }
         // StorageDeviceProtocolSpecificProperty + NVMe SMART/health input.
@@ -64,11 +63,10 @@ public static class StorageDescriptorRead
         BinaryPrimitives.WriteUInt32LittleEndian(query.AsSpan(ProtocolDataOffset + 8), NvmeHealthInformation);
         // The data offset is relative to the protocol data block at offset 8, so the 512-byte log
         // starts at byte 48 of the buffer.
-        BinaryPrimitives.WriteUInt32LittleEndian(query.AsSpan(ProtocolDataOffset + 16), (uint)ProtocolDataHeaderBytes);
+        BinaryPrimitives.WriteUInt32LittleEndian(query.AsSpan(ProtocolDataOffset + 16), ProtocolDataHeaderBytes);
         BinaryPrimitives.WriteUInt32LittleEndian(query.AsSpan(ProtocolDataOffset + 20), NvmeHealthLogBytes);
         var buffer = new byte[query.Length];
-        int bytes;
-        return (DeviceIoControl(handle, StorageQueryProperty, query, query.Length, buffer, buffer.Length, out bytes, 0)
+        return (DeviceIoControl(handle, StorageQueryProperty, query, query.Length, buffer, buffer.Length, out int bytes, 0)
             ? ParseNvmeSmartState(buffer, bytes) : null, physicalIdentity);
     }
     internal static int? ParseNvmeSmartState(ReadOnlySpan<byte> response, int bytes)
@@ -178,15 +176,15 @@ public static class StorageDescriptorRead
             var answer = new byte[q.Length];
             if (DeviceIoControl(handle, StorageQueryProperty, q, q.Length, answer, answer.Length, out int answerBytes, 0)
                 && answerBytes >= ProtocolDataOffset + ProtocolDataHeaderBytes + 64 && answerBytes <= answer.Length
-                && BitConverter.ToUInt32(answer, 0) == 48 && BitConverter.ToUInt32(answer, 4) == 48)
+                && BitConverter.ToUInt32(answer, 0) == ProtocolDescriptorBytes && BitConverter.ToUInt32(answer, 4) == ProtocolDescriptorBytes)
             {
                 uint offset = BitConverter.ToUInt32(answer, 24), length = BitConverter.ToUInt32(answer, 28);
                 // The offset check guarantees the serial at +12 (20 bytes) and the model at +32
                 // (40 bytes) lie inside the reply.
-                if (offset >= 40 && offset <= (uint)(answerBytes - 72) && length >= 64 && (ulong)offset + 8 + length <= (uint)answerBytes)
+                if (offset >= ProtocolDataHeaderBytes && offset <= (uint)(answerBytes - 72) && length >= 64 && (ulong)offset + 8 + length <= (uint)answerBytes)
                 {
                     string nvmeSerial = Encoding.ASCII.GetString(answer, (int)offset + 12, 20).Trim();
-                    string nvmeModel = Encoding.ASCII.GetString(answer, (int)offset + 32, ProtocolDataHeaderBytes).Trim();
+                    string nvmeModel = Encoding.ASCII.GetString(answer, (int)offset + 32, 40).Trim();
                     if (!nvmeSerial.Any(char.IsControl) && !nvmeModel.Any(char.IsControl)) Add(nvmeModel, nvmeSerial);
                 }
             }
