@@ -11,7 +11,7 @@ sessions=${2:-1}
 work=$(mkdir -p "${WINE_WORK:-$root/obj/wine}" && cd "${WINE_WORK:-$root/obj/wine}" && pwd)
 export WINEPREFIX=$work/prefix WINEDEBUG=-all
 
-for project in 002_DesktopGadget/DesktopGadget.HardwareProbe.csproj examples/HardwareClient/HardwareClient.csproj; do
+for project in DesktopGadget.HardwareProbe/DesktopGadget.HardwareProbe.csproj examples/HardwareClient/HardwareClient.csproj; do
   dotnet publish "$root/$project" -c Debug -r win-x64 --self-contained true -nologo -v q -clp:ErrorsOnly \
     -o "$work/$(basename "$project" .csproj)" >&2
 done

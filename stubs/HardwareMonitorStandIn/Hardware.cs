@@ -1,7 +1,7 @@
 // STAND-IN for the hardware libraries LibreHardwareMonitorLib and DiskInfoToolkit, which the package
 // registry does not serve. It reads no device: Computer.Open reports the hardware described in
 // hardware.json in the program's folder (no file: no hardware). Only the members that the collector
-// (002_DesktopGadget/src/Program.cs) calls are here. The file's form:
+// (DesktopGadget.HardwareProbe/src/Program.cs) calls are here. The file's form:
 // { "cpu": [PART], "gpu": [PART], "storage": [DISK] }
 // PART: { "name": "…", "sensors": [{ "name": "…", "type": "Temperature", "value": 41.5 }] } (value may be null)
 // DISK: { "name": "…", "serial": "…", "driveNumber": 0, "temperature": 35, "life": 97,
